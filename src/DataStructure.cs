@@ -42,13 +42,4 @@ namespace ServerExtensionCSharpEmpty1
         }
     }
 
-    public static class ServerExtensionCSharpEmpty1ErrorValue
-    {
-        /// <summary>
-        /// Success is 0 and Fail is 1.
-        /// </summary>
-        public static readonly uint ServerExtensionCSharpEmpty1Success = 0;
-        public static readonly uint ServerExtensionCSharpEmpty1Fail = 1;
-    }
-
 }

@@ -31,11 +31,9 @@ namespace ServerExtensionCSharpEmpty1
 
         public void DoInBackground()
         {
-            // If building the session factory throws, the exception leaves the thread without
-            // being logged, because this line sits outside the try.
-            sessionFactory = CreateSessionFactory();
             try
             {
+                sessionFactory = CreateSessionFactory();
                 MainFN();
             }
             catch (Exception ex)
