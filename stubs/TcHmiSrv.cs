@@ -95,10 +95,7 @@ namespace TcHmiSrv.Core.Listeners
 
         public RequestListener()
         {
-            lock (created)
-            {
-                created.Add(this);
-            }
+            created.Add(this);
         }
 
         public event EventHandler<RequestListenerEventArgs.OnRequestEventArgs> OnRequest;
@@ -108,13 +105,7 @@ namespace TcHmiSrv.Core.Listeners
         /// </summary>
         public static IReadOnlyList<RequestListener> Created
         {
-            get
-            {
-                lock (created)
-                {
-                    return created.ToArray();
-                }
-            }
+            get { return created; }
         }
 
         /// <summary>
