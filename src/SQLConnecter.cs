@@ -17,6 +17,7 @@ namespace ServerExtensionCSharpEmpty1
     {
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private static ISessionFactory sessionFactory;
+        private Thread thread;
         public SQLConnecter()
         {
 
@@ -25,7 +26,7 @@ namespace ServerExtensionCSharpEmpty1
         {
             // The work runs on a new thread, so MyData stays an empty string until that thread
             // finishes seeding.
-            Thread thread = new Thread(DoInBackground);
+            thread = new Thread(DoInBackground);
             thread.Start();
         }
 
@@ -111,6 +112,8 @@ namespace ServerExtensionCSharpEmpty1
         public void DeleteLine(int index)
         {
             log.Info("Deleting a line....");
+            // Waits for the seeding thread, which sets the session factory.
+            thread.Join();
             using (var session = sessionFactory.OpenSession())
             using (var transaction = session.BeginTransaction())
             {
@@ -132,23 +135,17 @@ namespace ServerExtensionCSharpEmpty1
         }
         public void ReadData()
         {
-            try
+            using (var session = sessionFactory.OpenSession())
+            using (var transaction = session.BeginTransaction())
             {
-                using (var session = sessionFactory.OpenSession())
-                using (var transaction = session.BeginTransaction())
-                {
-                    var results = session
-                        .QueryOver<Data>()
-                        .List();
+                var results = session
+                    .QueryOver<Data>()
+                    .List();
 
-                    // Replaces the snapshot with every row as it now stands. If anything fails,
-                    // the exception is swallowed and the old snapshot is kept.
-                    MyData = JsonConvert.SerializeObject(results, Newtonsoft.Json.Formatting.Indented, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
+                // Replaces the snapshot with every row as it now stands. If the query fails, the
+                // exception reaches the caller and the old snapshot is kept.
+                MyData = JsonConvert.SerializeObject(results, Newtonsoft.Json.Formatting.Indented, new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore });
 
-                }
-            }
-            catch (Exception)
-            {
             }
         }
 
@@ -156,6 +153,8 @@ namespace ServerExtensionCSharpEmpty1
         {
             try
             {
+                // Waits for the seeding thread, which sets the session factory.
+                thread.Join();
                 using (var session = sessionFactory.OpenSession())
                 using (var transaction = session.BeginTransaction())
                 {
@@ -178,11 +177,12 @@ namespace ServerExtensionCSharpEmpty1
                     transaction.Commit();
                 }
             }
-            catch (Exception)
+            finally
             {
+                // Runs even when the insert failed, so the snapshot still matches the database;
+                // a failed insert still reaches the caller.
+                ReadData();
             }
-            // Runs even when the insert failed, so the snapshot still matches the database.
-            ReadData();
         }
 
     }

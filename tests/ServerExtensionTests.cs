@@ -10,8 +10,8 @@ using Xunit;
 namespace ServerExtensionCSharpEmpty1.Tests
 {
     /// <summary>
-    /// One extension as the host joins it: log4net configured, Init(), then WriteValueInit and a
-    /// bounded wait for the seeding thread. The database file and the snapshot are static, so the
+    /// One extension as the host joins it: log4net configured, Init(), then WriteValueInit with a
+    /// WriteValueAdd in the same request and a bounded wait for the seeding thread. The database file and the snapshot are static, so the
     /// tests share it.
     /// </summary>
     public class ExtensionFixture
@@ -26,7 +26,8 @@ namespace ServerExtensionCSharpEmpty1.Tests
             InitResult = extension.Init();
             Listener = RequestListener.Created.Last();
 
-            Send(new Command("WriteValueInit"));
+            EarlyAdd = new Command("WriteValueAdd") { WriteValue = "{\"Test1\":\"Early\",\"Test2\":5}" };
+            Send(new Command("WriteValueInit"), EarlyAdd);
             var clock = Stopwatch.StartNew();
             while ((string)Send(new Command("GetDataValue")).ReadValue == "" && clock.Elapsed < TimeSpan.FromSeconds(60))
             {
@@ -40,6 +41,8 @@ namespace ServerExtensionCSharpEmpty1.Tests
         public RequestListener Listener { get; }
 
         public JArray Seeded { get; }
+
+        public Command EarlyAdd { get; }
 
         /// <summary>
         /// Hands one request to the extension; returns its first command.
@@ -74,10 +77,12 @@ namespace ServerExtensionCSharpEmpty1.Tests
         }
 
         [Fact]
-        public void InitThenWriteValueInitSeedsTenRecords()
+        public void InitThenWriteValueInitSeedsTenRecordsBeforeAnAddSentWithIt()
         {
             Assert.Equal(ErrorValue.HMI_S_OK, host.InitResult);
-            Assert.Equal(10, host.Seeded.Count);
+            Assert.Equal(ErrorValue.HMI_S_OK, host.EarlyAdd.ExtensionResult);
+            Assert.Equal(11, host.Seeded.Count);
+            Assert.Equal("Early", (string)host.Seeded[10]["Test1"]);
             for (int i = 0; i < 10; i++)
             {
                 Assert.Equal(i + 1, (int)host.Seeded[i]["Id"]);
@@ -96,6 +101,32 @@ namespace ServerExtensionCSharpEmpty1.Tests
             Assert.Equal(42, (int)added["Test2"]);
             Assert.True((bool)added["Test3"]);
             Assert.Equal(3, (int)added["ComboBox"]);
+
+            // An insert the database refuses fails the command and stores nothing.
+            int count = host.Records().Count;
+            Sql("CREATE TRIGGER Refuse BEFORE INSERT ON DataTable BEGIN SELECT RAISE(ABORT, 'refused'); END");
+            try
+            {
+                Assert.Equal(ErrorValue.HMI_E_EXTENSION, host.Send(With("WriteValueAdd", "{\"Test1\":\"Refused\"}")).ExtensionResult);
+            }
+            finally
+            {
+                Sql("DROP TRIGGER Refuse");
+            }
+            Assert.Equal(count, host.Records().Count);
+        }
+
+        /// <summary>
+        /// Runs SQL on the extension's database file, beside the extension's own connections.
+        /// </summary>
+        private static void Sql(string text)
+        {
+            using (var connection = new System.Data.SQLite.SQLiteConnection("Data Source=projectData.db"))
+            using (var command = new System.Data.SQLite.SQLiteCommand(text, connection))
+            {
+                connection.Open();
+                command.ExecuteNonQuery();
+            }
         }
 
         [Fact]
