@@ -11,8 +11,8 @@ namespace ServerExtensionCSharpEmpty1.Tests
 {
     /// <summary>
     /// One extension as the host joins it: log4net configured, Init(), then WriteValueInit with a
-    /// WriteValueAdd in the same request and a bounded wait for the seeding thread. The database file and the snapshot are static, so the
-    /// tests share it.
+    /// WriteValueAdd in the same request and a bounded wait for the seeding thread. The database
+    /// file and the snapshot are static, so the tests share it.
     /// </summary>
     public class ExtensionFixture
     {
