@@ -70,7 +70,6 @@ namespace ServerExtensionCSharpEmpty1
                                     {
                                         var s = AssemblyDirectory;
                                         string path1 = System.Reflection.Assembly.GetAssembly(typeof(ServerExtensionCSharpEmpty1)).Location;
-                                        var p = System.IO.Path.GetDirectoryName(path1);
                                         var ss = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
                                         // Leaves an existing log4net configuration untouched. A
@@ -106,15 +105,9 @@ namespace ServerExtensionCSharpEmpty1
                                 break;
 
                             case "WriteValueDelete":
-                                bool lineDeleted;
                                 // Without a set, non-null value nothing is deleted, yet the
                                 // command still reports success.
-                                if ((!item.IsSet))
-                                    lineDeleted = false;
-                                else
-                                    lineDeleted = !(item.WriteValue == null);
-                                
-                                if (lineDeleted)
+                                if (item.IsSet && item.WriteValue != null)
                                 {
                                     // The value must be a string holding an integer; otherwise the
                                     // cast or Parse throws and only this command fails.
@@ -130,15 +123,7 @@ namespace ServerExtensionCSharpEmpty1
 
                             case "WriteValueAdd":
 
-                                bool isSet = item.IsSet;
-                                bool isNull;
-                                // isNull ends up true only when a value is set and not null.
-                                if (isSet == false)
-                                    isNull = false;
-                                else
-                                    isNull = !(item.WriteValue == null);
-
-                                if ((isNull))
+                                if (item.IsSet && item.WriteValue != null)
                                 {
                                     // Malformed JSON throws here and is reported as a failure of
                                     // this command only.
