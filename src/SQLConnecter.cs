@@ -35,7 +35,7 @@ namespace ServerExtensionCSharpEmpty1
             try
             {
                 sessionFactory = CreateSessionFactory();
-                MainFN();
+                SeedData();
             }
             catch (Exception ex)
             {
@@ -76,7 +76,7 @@ namespace ServerExtensionCSharpEmpty1
             new SchemaExport(config).Create(false, true);
         }
 
-        private static void MainFN()
+        private static void SeedData()
         {
             using (var session = sessionFactory.OpenSession())
             using (var transaction = session.BeginTransaction())
@@ -117,12 +117,12 @@ namespace ServerExtensionCSharpEmpty1
             using (var session = sessionFactory.OpenSession())
             using (var transaction = session.BeginTransaction())
             {
-                var item = session
+                var rows = session
                        .QueryOver<Data>()
                        .List();
-                if (index >= 0 && index < item.Count)
+                if (index >= 0 && index < rows.Count)
                 {
-                    var row = item[index];
+                    var row = rows[index];
                     // Loads the row again by its Id so the object passed to Delete comes from this
                     // session.
                     Data newd = session.Get<Data>(row.Id);
@@ -149,7 +149,7 @@ namespace ServerExtensionCSharpEmpty1
             }
         }
 
-        public void AddItem(string test1, int test2, bool truefalse, int comb)
+        public void AddItem(string test1, int test2, bool test3, int comboBox)
         {
             try
             {
@@ -164,9 +164,9 @@ namespace ServerExtensionCSharpEmpty1
                     Data dd = new Data();
                     dd.Test1 = test1;
                     dd.Test2 = test2;
-                    dd.Test3 = truefalse;
+                    dd.Test3 = test3;
                     dd.CurrentTime = DateTime.Now.ToString();
-                    dd.ComboBox = comb;
+                    dd.ComboBox = comboBox;
                     // Adding to this list changes nothing in the database. Only SaveOrUpdate below
                     // stores the record.
                     list.Add(dd);
