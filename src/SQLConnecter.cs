@@ -82,14 +82,14 @@ namespace ServerExtensionCSharpEmpty1
             using (var transaction = session.BeginTransaction())
             {
                 Data[] datas = new Data[10];
-                for (int i = 0; i < 10; i++)
+                for (int i = 0; i < datas.Length; i++)
                 {
 
                     datas[i] = new Data();
                     datas[i].Test1 = "Example Data " + (i + 1);
                     datas[i].Test2 = i + 11;
                     // Even positions are true, so records 1, 3, 5, 7 and 9 get true.
-                    datas[i].Test3 = (i % 2 == 0) ? true : false;
+                    datas[i].Test3 = i % 2 == 0;
                     // The text form of the time follows the culture of the server thread.
                     datas[i].CurrentTime = DateTime.Now.ToString();
                     // Cycles 0, 1, 2, 3, so the ten records get 0,1,2,3,0,1,2,3,0,1.
